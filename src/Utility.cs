@@ -76,7 +76,7 @@ namespace log_storage_client
                 resultFiles.Add(file);
 
                 //in param log file
-                resultFiles.Add(logDir + "\\" + Constants.SENDIMAGEFILE_PATH + fileName);
+                resultFiles.Add(Path.Combine(logDir, Constants.SENDIMAGEFILE_PATH + fileName));
               }
             }
           }

@@ -19,5 +19,23 @@ namespace log_storage_client
 
             Assert.Equal(new List<string> { today }, Utility.GetLogPath(logDir, true));
         }
+
+        [Fact]
+        public void GetLogPathForYesterdayTakesYesterdaysLogAndItsSendfileCompanion()
+        {
+            var logDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(logDir);
+            var name = DateTime.Now.AddDays(-1).ToString("yyyy_MM_dd") + ".log";
+            var yesterday = Path.Combine(logDir, name);
+            var companion = Path.Combine(logDir, Constants.SENDIMAGEFILE_PATH + name);
+            File.WriteAllText(yesterday, "yesterday");
+            File.WriteAllText(companion, "sent images");
+            File.WriteAllText(Path.Combine(logDir, DateTime.Now.ToString("yyyy_MM_dd") + ".log"), "today");
+
+            var result = Utility.GetLogPath(logDir, false);
+
+            Assert.Equal(new List<string> { yesterday, companion }, result);
+            Assert.All(result, file => Assert.True(File.Exists(file), file));
+        }
     }
 }
