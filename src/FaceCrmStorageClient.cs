@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Google.Api.Gax;
 using Google.Cloud.Storage.V1;
 using NLog;
 
@@ -20,7 +21,7 @@ namespace log_storage_client
     public void UploadFile(NLog.Logger logger, string bucketName, string localPath,
         string objectName = null)
     {
-        var storage = StorageClient.Create();
+        var storage = new StorageClientBuilder { EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.Build();
         using (
             var f = File.OpenRead(localPath))
         {   
