@@ -35,9 +35,9 @@ namespace log_storage_client
             }
             catch (Exception ex)
             {
-                // Upload failures are only logged, so the caller still deletes the archive and
-                // logs success.
+                // Upload failures are logged and passed on, so the caller logs no success.
                 logger.Error(ex.ToString());
+                throw;
             }
 
         }

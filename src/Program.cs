@@ -82,7 +82,6 @@ namespace log_storage_client
 
             //---------------Clean up file zip and log files----------------
             File.Delete(compressfIle);
-            // This logs success even when UploadFile has caught and logged an upload error.
             logger.Info("Sent " + compressfIle + " SUCESS");
             }
           }

@@ -35,7 +35,7 @@ namespace log_storage_client
         var logName = "storage";
         // The day and month are in the order dd_MM, unlike the yyyy_MM_dd names that GetLogPath
         // collects.
-        logName += DateTime.Now.ToString("_yyyy_dd_MM.log");
+        logName += DateTime.Now.ToString("_yyyy_dd_MM") + ".log";
         var logDir = Path.Combine(Constants.LOG_DIR,logName);
 
         var config = new NLog.Config.LoggingConfiguration();

@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace log_storage_client
@@ -105,6 +107,24 @@ namespace log_storage_client
 
             Assert.Equal(new Dictionary<string, string> { { Today + ".log", "today" } }, entries);
             Assert.True(File.Exists(Path.Combine(root, Constants.LOG_DIR, Yesterday + ".log")));
+        }
+
+        [Fact]
+        public void FailedUploadIsLoggedAsAnErrorAndNotAsSuccess()
+        {
+            var root = NewRoot();
+            WriteLog(root, Today + ".log", "today");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            Run(root, "localhost:" + port, "today");
+
+            var log = Assert.Single(Directory.GetFiles(Path.Combine(root, "bin", Constants.LOG_DIR), "storage_*"));
+            Assert.EndsWith(".log", log);
+            Assert.Contains("|ERROR|", File.ReadAllText(log));
+            Assert.DoesNotContain("SUCESS", File.ReadAllText(log));
         }
     }
 }
