@@ -49,15 +49,15 @@ class Handler(BaseHTTPRequestHandler):
         self.reply(200, {}, Location=location)
 
     def do_PUT(self):
-        query = urllib.parse.parse_qs(urllib.parse.urlsplit(self.path).query)
-        upload = uploads[query['upload_id'][0]]
+        upload_id = urllib.parse.parse_qs(urllib.parse.urlsplit(self.path).query)['upload_id'][0]
+        upload = uploads[upload_id]
         upload[2] += self.body()
         bucket, name, data = upload
         # Content-Range: bytes FIRST-LAST/TOTAL, with * for a total not yet known
         if self.headers.get('Content-Range', '').rpartition('/')[2] != str(len(data)):
             self.reply(308, {}, Range='bytes=0-%d' % (len(data) - 1))
             return
-        del uploads[query['upload_id'][0]]
+        del uploads[upload_id]
         # Empty parts are dropped, so a leading or doubled slash stays inside FOLDER.
         path = os.path.join(FOLDER, bucket, *[part for part in name.split('/') if part])
         os.makedirs(os.path.dirname(path), exist_ok=True)

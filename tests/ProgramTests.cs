@@ -74,7 +74,7 @@ namespace log_storage_client
                 }
             }
             var zip = Assert.Single(Directory.GetFiles(folder, "*", SearchOption.AllDirectories));
-            Assert.Matches(@"^face-crm-log/shop1/camera1/" + Today + @"\([A-Z0-9]{5}\)\.zip$", zip.Substring(folder.Length + 1));
+            Assert.Matches("^" + Constants.BUCKET_NAME + "/shop1/camera1/" + Today + @"\([A-Z0-9]{5}\)\.zip$", zip.Substring(folder.Length + 1));
             using (var archive = ZipFile.OpenRead(zip))
             {
                 return archive.Entries.ToDictionary(entry => entry.FullName, entry => new StreamReader(entry.Open()).ReadToEnd());
@@ -123,8 +123,9 @@ namespace log_storage_client
 
             var log = Assert.Single(Directory.GetFiles(Path.Combine(root, "bin", Constants.LOG_DIR), "storage_*"));
             Assert.EndsWith(".log", log);
-            Assert.Contains("|ERROR|", File.ReadAllText(log));
-            Assert.DoesNotContain("SUCESS", File.ReadAllText(log));
+            var text = File.ReadAllText(log);
+            Assert.Contains("|ERROR|", text);
+            Assert.DoesNotContain("SUCESS", text);
         }
     }
 }
