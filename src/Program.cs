@@ -82,6 +82,9 @@ namespace log_storage_client
 
             //---------------Clean up file zip and log files----------------
             File.Delete(compressfIle);
+            foreach(var file in resultFiles){
+              File.Delete(file);
+            }
             logger.Info("Sent " + compressfIle + " SUCESS");
             }
           }

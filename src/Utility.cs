@@ -75,8 +75,11 @@ namespace log_storage_client
                 //log file 
                 resultFiles.Add(file);
 
-                //in param log file
-                resultFiles.Add(Path.Combine(logDir, Constants.SENDIMAGEFILE_PATH + fileName));
+                //in param log file, when there is one
+                var sendFile = Path.Combine(logDir, Constants.SENDIMAGEFILE_PATH + fileName);
+                if(File.Exists(sendFile)){
+                  resultFiles.Add(sendFile);
+                }
               }
             }
           }
@@ -91,7 +94,7 @@ namespace log_storage_client
         }
 
         // The staging folder is under the base directory, while Program reads logs from two levels
-        // above it; File.Move carries the files across.
+        // above it; File.Copy carries the files across.
         string LogFolder = AppDomain.CurrentDomain.BaseDirectory;
         System.Globalization.CultureInfo invariantCulture = System.Globalization.CultureInfo.InvariantCulture;
         string path = Path.Combine(LogFolder,Constants.LOG_DIR,DateTime.Now.ToString("yyyy_MM_dd",invariantCulture));
@@ -101,9 +104,9 @@ namespace log_storage_client
           var name = Path.GetFileName(file);
           System.IO.Directory.CreateDirectory(path);
           string pathTag = Path.Combine(path, name);
-          // The files are moved, not copied, so the originals are gone even if the zip or upload
-          // fails later.
-          File.Move(file,pathTag);
+          // The files are copied, not moved, so the originals stay if the zip or upload fails later;
+          // Program deletes them once the upload has succeeded.
+          File.Copy(file,pathTag);
         }
         var tempFilename = path + ".zip";
 

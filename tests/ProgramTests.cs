@@ -94,6 +94,8 @@ namespace log_storage_client
 
             Assert.Equal(new Dictionary<string, string> { { Yesterday + ".log", "yesterday" }, { Constants.SENDIMAGEFILE_PATH + Yesterday + ".log", "sent images" } }, entries);
             Assert.True(File.Exists(Path.Combine(root, Constants.LOG_DIR, Today + ".log")));
+            Assert.False(File.Exists(Path.Combine(root, Constants.LOG_DIR, Yesterday + ".log")));
+            Assert.False(File.Exists(Path.Combine(root, Constants.LOG_DIR, Constants.SENDIMAGEFILE_PATH + Yesterday + ".log")));
         }
 
         [Fact]
@@ -126,6 +128,8 @@ namespace log_storage_client
             var text = File.ReadAllText(log);
             Assert.Contains("|ERROR|", text);
             Assert.DoesNotContain("SUCESS", text);
+            // The log that was not uploaded stays in logs/.
+            Assert.Equal("today", File.ReadAllText(Path.Combine(root, Constants.LOG_DIR, Today + ".log")));
         }
     }
 }

@@ -36,6 +36,9 @@ namespace log_storage_client
 
             Assert.Equal(new List<string> { yesterday, companion }, result);
             Assert.All(result, file => Assert.True(File.Exists(file), file));
+
+            File.Delete(companion);
+            Assert.Equal(new List<string> { yesterday }, Utility.GetLogPath(logDir, false));
         }
     }
 }
