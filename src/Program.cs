@@ -68,24 +68,24 @@ namespace log_storage_client
           }
 
           //---------- Compress-------------
-          string compressfIle = null;
+          string compressFile = null;
           try{
             FaceCrmStorageClient faceCrmStorageClient = new FaceCrmStorageClient(shopId, cameraId);
 
             System.Console.Write(shopId + "\t" + cameraId + "\n");
-            compressfIle = Utility.Compress(resultFiles);
+            compressFile = Utility.Compress(resultFiles);
             
             //------------Uploading------------
-            if(compressfIle!=null){
-            faceCrmStorageClient.UploadFile(logger, Constants.BUCKET_NAME, compressfIle);
+            if(compressFile!=null){
+            faceCrmStorageClient.UploadFile(logger, Constants.BUCKET_NAME, compressFile);
             System.Console.Write("Upload finish\n");
 
             //---------------Clean up file zip and log files----------------
-            File.Delete(compressfIle);
+            File.Delete(compressFile);
             foreach(var file in resultFiles){
               File.Delete(file);
             }
-            logger.Info("Sent " + compressfIle + " SUCESS");
+            logger.Info("Sent " + compressFile + " SUCESS");
             }
           }
           catch(Exception ex)
@@ -94,8 +94,8 @@ namespace log_storage_client
           }
             // This cleanup runs when Compress or the upload throws, so no archive is left behind;
             // File.Exists returns false on null.
-            if(File.Exists(compressfIle)){
-              File.Delete(compressfIle);
+            if(File.Exists(compressFile)){
+              File.Delete(compressFile);
             }
              logger.Info("done");
         }
