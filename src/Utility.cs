@@ -18,7 +18,7 @@ namespace log_storage_client
       public static bool SetUpCredentials(string credential)
       {
         string RootFolder = AppDomain.CurrentDomain.BaseDirectory;
-        string envName = "GOOGLE_APPLICATION_CREDENTIALS";
+        string envName = Constants.CREDENTIALS_ENV;
         if (Environment.GetEnvironmentVariable(envName) == null)
         {
             string envValue = RootFolder + credential;
