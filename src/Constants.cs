@@ -9,7 +9,7 @@ namespace log_storage_client
         /// </summary>
         public const string CREDENTIALS_ENV = "GOOGLE_APPLICATION_CREDENTIALS";
         public const string CREDENTIALS_FILE = "service-account-key.json";
-        public const string SENDIMAGEFILE_PATH = "sendfile_";
+        public const string SENDIMAGEFILE_PREFIX = "sendfile_";
         
     }
 

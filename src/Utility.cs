@@ -76,7 +76,7 @@ namespace log_storage_client
                 resultFiles.Add(file);
 
                 //in param log file, when there is one
-                var sendFile = Path.Combine(logDir, Constants.SENDIMAGEFILE_PATH + fileName);
+                var sendFile = Path.Combine(logDir, Constants.SENDIMAGEFILE_PREFIX + fileName);
                 if(File.Exists(sendFile)){
                   resultFiles.Add(sendFile);
                 }

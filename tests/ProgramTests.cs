@@ -86,16 +86,16 @@ namespace log_storage_client
         {
             var root = NewRoot();
             WriteLog(root, Yesterday + ".log", "yesterday");
-            WriteLog(root, Constants.SENDIMAGEFILE_PATH + Yesterday + ".log", "sent images");
+            WriteLog(root, Constants.SENDIMAGEFILE_PREFIX + Yesterday + ".log", "sent images");
             WriteLog(root, Today + ".log", "today");
             WriteLog(root, "notes.txt", "other");
 
             var entries = UploadedEntries(root, "");
 
-            Assert.Equal(new Dictionary<string, string> { { Yesterday + ".log", "yesterday" }, { Constants.SENDIMAGEFILE_PATH + Yesterday + ".log", "sent images" } }, entries);
+            Assert.Equal(new Dictionary<string, string> { { Yesterday + ".log", "yesterday" }, { Constants.SENDIMAGEFILE_PREFIX + Yesterday + ".log", "sent images" } }, entries);
             Assert.True(File.Exists(Path.Combine(root, Constants.LOG_DIR, Today + ".log")));
             Assert.False(File.Exists(Path.Combine(root, Constants.LOG_DIR, Yesterday + ".log")));
-            Assert.False(File.Exists(Path.Combine(root, Constants.LOG_DIR, Constants.SENDIMAGEFILE_PATH + Yesterday + ".log")));
+            Assert.False(File.Exists(Path.Combine(root, Constants.LOG_DIR, Constants.SENDIMAGEFILE_PREFIX + Yesterday + ".log")));
         }
 
         [Fact]

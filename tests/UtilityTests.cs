@@ -27,7 +27,7 @@ namespace log_storage_client
             Directory.CreateDirectory(logDir);
             var name = DateTime.Now.AddDays(-1).ToString("yyyy_MM_dd") + ".log";
             var yesterday = Path.Combine(logDir, name);
-            var companion = Path.Combine(logDir, Constants.SENDIMAGEFILE_PATH + name);
+            var companion = Path.Combine(logDir, Constants.SENDIMAGEFILE_PREFIX + name);
             File.WriteAllText(yesterday, "yesterday");
             File.WriteAllText(companion, "sent images");
             File.WriteAllText(Path.Combine(logDir, DateTime.Now.ToString("yyyy_MM_dd") + ".log"), "today");
